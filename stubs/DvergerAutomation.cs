@@ -69,11 +69,12 @@ namespace DvergerAutomation {
             Ui.Stretch(Ui.Rect("Image", toggle, Vector2.zero, Vector2.zero, Vector2.zero, typeof(Image)));
         }
 
-        // 72 units above the repair button, on its anchors, with the plate behind it.
+        // 72 units above the repair button, on its anchors and pivot, with the plate behind it.
         void Seat(RectTransform repair) {
             foreach (RectTransform rect in new[] { backdrop, toggle }) {
                 rect.anchorMin = repair.anchorMin;
                 rect.anchorMax = repair.anchorMax;
+                rect.pivot = repair.pivot;
                 rect.anchoredPosition = repair.anchoredPosition + new Vector2(0, 72);
             }
         }
