@@ -123,14 +123,13 @@ namespace UnityEngine {
         public Transform parent => parentTransform;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public Vector3 position => parent == null ? localPosition : parent.TransformPoint(localPosition);
 
+        // Only the form that keeps the local place, the one every caller here uses, is stood in for.
         public void SetParent(Transform newParent, bool worldPositionStays) {
-            Vector3 world = position;
+            if (worldPositionStays) throw new NotSupportedException("Only SetParent(parent, false) is stood in for.");
             parentTransform?.children.Remove(this);
             parentTransform = newParent;
             newParent?.children.Add(this);
-            if (worldPositionStays) localPosition = newParent == null ? world : newParent.InverseTransformPoint(world);
         }
 
         // A name, or a path of names split by '/', below this transform.
