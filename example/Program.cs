@@ -72,7 +72,8 @@ Buttons("Hopper's", "DA_HopperTargetButton");
 
 gui.Show(null);
 PlayerLoop.RunFrame();
-Console.WriteLine("\nInventory top row: " + string.Join(", ", Enumerable.Range(0, gui.m_player.Find("jatify-top").childCount).Select(i => gui.m_player.Find("jatify-top").GetChild(i)).Select(control => $"{control.name} at x {((RectTransform)control).anchoredPosition.x:0}")));
+Transform topRow = gui.m_player.Find("jatify-top");
+Console.WriteLine("\nInventory top row: " + string.Join(", ", Enumerable.Range(0, topRow.childCount).Select(i => (RectTransform)topRow.GetChild(i)).Select(control => $"{control.name} at x {control.anchoredPosition.x:0}")));
 Transform storageSwitch = gui.m_crafting.Find("DA_CraftFromStorageToggle");
 Console.WriteLine($"Crafting panel:\n  Repair button:  {Where(gui.m_repairButton.transform)}");
 Console.WriteLine($"  storage switch: {Where(storageSwitch)}, {(storageSwitch.Find("DAJP_Face") != null ? "Jatify face" : "its own look")}, icon shown: {storageSwitch.Find("Image").gameObject.activeInHierarchy}");

@@ -13,22 +13,25 @@ namespace Tests {
         private static Color Theme(string hex) { ColorUtility.TryParseHtmlString(hex, out Color colour); return colour; }
         private static TMP_Text Label(Transform button) => button.Find("DAJP_Face/T").GetComponent<TMP_Text>();
 
+        // Right edges lined up, the deposit button's top 6 units under the [C] button's bottom.
+        private static Rect AssertDepositUnder(InventoryGui gui, string filterName) {
+            Rect deposit = Game.OnScreen(gui.m_container.Find("DA_DepositAllButton"));
+            Rect filter = Game.OnScreen(gui.m_container.Find(filterName));
+            Assert.Equal(filter.max.x, deposit.max.x, 3);
+            Assert.Equal(filter.min.y - 6, deposit.max.y, 3);
+            return deposit;
+        }
+
         [Fact]
         public void TheDepositButtonSitsUnderTheOpenContainersFilterButton() {
             Game.Load(Game.AllMods);
             InventoryGui gui = Game.Open(Game.Chest(0, typeof(AutoSorter)));
-            Rect deposit = Game.OnScreen(gui.m_container.Find("DA_DepositAllButton"));
-            Rect filter = Game.OnScreen(gui.m_container.Find("DA_DepositFilterButton"));
-            Assert.Equal(filter.max.x, deposit.max.x, 3);
-            Assert.Equal(filter.min.y - 6, deposit.max.y, 3);
+            AssertDepositUnder(gui, "DA_DepositFilterButton");
 
             // The Hopper's [C] stands elsewhere; the button follows it.
             gui.Show(Game.Chest(0, typeof(Hopper)));
             PlayerLoop.RunFrame();
-            deposit = Game.OnScreen(gui.m_container.Find("DA_DepositAllButton"));
-            filter = Game.OnScreen(gui.m_container.Find("DA_HopperTargetButton"));
-            Assert.Equal(filter.max.x, deposit.max.x, 3);
-            Assert.Equal(filter.min.y - 6, deposit.max.y, 3);
+            Rect deposit = AssertDepositUnder(gui, "DA_HopperTargetButton");
 
             DvergrAutomationJatifyPatchPlugin.MoveDepositButton.Value = false;
             gui.Show(Game.Chest(0, typeof(AutoSorter)));
