@@ -15,9 +15,9 @@ using HarmonyLib;
 
 namespace DvergrAutomationJatifyPatch {
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("jatify.ui", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("MidngightsFX.DvergerAutomation", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConditionalConfigSync", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(JatifyGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(AutomationGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(ConfigSyncGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class DvergrAutomationJatifyPatchPlugin : BaseUnityPlugin {
         public const string Guid = "com.drabevex.dvergrautomationjatifypatch";
         public const string Name = "Dvergr Automation Jatify Patch";
