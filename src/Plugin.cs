@@ -6,6 +6,7 @@
  * leaves only that feature inert. The settings live in static ConfigEntry fields that the feature
  * classes read while running, so the bindings must all exist before any Setup call.
  */
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -120,7 +121,7 @@ namespace DvergrAutomationJatifyPatch {
         /// NoInlining keeps the ConfigSync references inside this body, so the JIT resolves them
         /// only when the method is actually called, not when Awake is compiled.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void Initialize(string guid, string name, string version) {
             // Must run once before either add method, because they cast this field and call into
             // it. Left null, those calls would throw a NullReferenceException.
@@ -130,16 +131,16 @@ namespace DvergrAutomationJatifyPatch {
         /// <summary>
         /// Registers the entry that decides whether the synced settings are locked for non-admins.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void AddLockingConfigEntry(BepInEx.Configuration.ConfigEntry<bool> entry) {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void AddLockingConfigEntry(ConfigEntry<bool> entry) {
             ((ConfigSync)configSync).AddLockingConfigEntry(entry);
         }
 
         /// <summary>
         /// Generic so that BindShared can pass entries of any value type straight through.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void AddConfigEntry<T>(BepInEx.Configuration.ConfigEntry<T> entry) {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static void AddConfigEntry<T>(ConfigEntry<T> entry) {
             ((ConfigSync)configSync).AddConfigEntry(entry);
         }
     }
