@@ -144,7 +144,7 @@ namespace DvergrAutomationJatifyPatch
             rect.GetWorldCorners(corners);
             min = new Vector2(float.MaxValue, float.MaxValue);
             max = new Vector2(float.MinValue, float.MinValue);
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < corners.Length; i++)
             {
                 Vector3 p = space.InverseTransformPoint(corners[i]);
                 min = Vector2.Min(min, p);
