@@ -12,8 +12,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace DvergrAutomationJatifyPatch {
-    // Themes and geometry. Colours come from the owning plugin's theme data, so a player
-    // customise theme applies here too; the literals are only the standard theme.
+    // Theme colours. Colours come from the owning plugin's theme data, so a player's
+    // customised theme applies here too; the literals are only the standard theme.
     internal static class Fallback {
         /// <summary>
         /// Each literal is the fallback for a theme key that ButtonSkin asks for: raised, line2,
