@@ -30,7 +30,7 @@ Console.WriteLine($"Jatify UI: CraftFromChests = {Jatify.UI.Cfg.CraftFromChests.
 // The world: 20 and 15 wood in the chests linked to the AutoSorter, 7 in a chest that isn't.
 Player.m_localPlayer = new GameObject("Player", typeof(Player)).GetComponent<Player>();
 Container Chest(string name, int wood, params Type[] parts) {
-    Container chest = (Container)new GameObject(name, parts.Prepend(typeof(Container)).ToArray()).GetComponent<Container>();
+    Container chest = new GameObject(name, parts.Prepend(typeof(Container)).ToArray()).GetComponent<Container>();
     chest.GetInventory().AddItem("$item_wood", wood);
     return chest;
 }
@@ -63,7 +63,7 @@ void Buttons(string title, string filterName) {
 
 gui.Show(sorter);
 Buttons("AutoSorter's", "DA_DepositFilterButton");
-Input.mousePosition = ((RectTransform)gui.m_container.Find("DA_DepositAllButton")).TransformPoint(Vector3.zero);
+Input.mousePosition = gui.m_container.Find("DA_DepositAllButton").TransformPoint(Vector3.zero);
 PlayerLoop.RunFrame();
 Console.WriteLine($"  with the mouse over the deposit button: {Look(gui.m_container.Find("DA_DepositAllButton"))}");
 Input.mousePosition = Vector3.zero;
