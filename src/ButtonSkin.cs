@@ -63,15 +63,9 @@ namespace DvergrAutomationJatifyPatch {
                 // updating and Label can still read it.
                 originalText.transform.localScale = Vector3.zero;
             }
-            faceLine = JatifyKit.Box(target, "DAJP_Face", JatifyKit.Colour("raised", Fallback.Raised), JatifyKit.Colour("line2", Fallback.Line), JatifyKit.FaceRadius, out faceFill);
+            faceLine = Face(target, JatifyKit.Colour("line2", Fallback.Line), out faceFill);
             RectTransform faceRect = faceLine.rectTransform;
-            faceRect.anchorMin = Vector2.zero;
-            faceRect.anchorMax = Vector2.one;
-            faceRect.offsetMin = Vector2.zero;
-            faceRect.offsetMax = Vector2.zero;
             faceRect.localScale = Vector3.one;
-            // Moved to the first child so it draws behind the button's other children.
-            faceRect.SetAsFirstSibling();
             faceText = JatifyKit.Text(faceRect, "T", Label(), JatifyKit.Medium, fontSize, JatifyKit.Colour("dim", Fallback.Dim));
             faceText.alignment = TextAlignmentOptions.Center;
             faceText.richText = true;
@@ -108,6 +102,19 @@ namespace DvergrAutomationJatifyPatch {
             // A disabled button is muted whatever the hover state. An enabled one shows white text
             // on hover and the theme text colour otherwise.
             faceText.color = !interactable ? JatifyKit.Colour("mute", Fallback.Mute) : (hover ? Color.white : JatifyKit.Colour("text", Fallback.Text));
+        }
+
+        // Jatify's box in the theme's raised fill, stretched over the whole target and moved to its
+        // first child so it draws behind the target's other children.
+        internal static Image Face(Transform target, Color line, out Image fill) {
+            Image outline = JatifyKit.Box(target, "DAJP_Face", JatifyKit.Colour("raised", Fallback.Raised), line, JatifyKit.FaceRadius, out fill);
+            RectTransform faceRect = outline.rectTransform;
+            faceRect.anchorMin = Vector2.zero;
+            faceRect.anchorMax = Vector2.one;
+            faceRect.offsetMin = Vector2.zero;
+            faceRect.offsetMax = Vector2.zero;
+            faceRect.SetAsFirstSibling();
+            return outline;
         }
 
         // Hit-tested against the mouse directly, since the button's own highlight is switched off.

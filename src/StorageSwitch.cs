@@ -64,13 +64,7 @@ namespace DvergrAutomationJatifyPatch {
                 buttonColour = buttonImage.color;
                 buttonImage.color = Color.clear;
             }
-            faceLine = JatifyKit.Box(toggle, "DAJP_Face", JatifyKit.Colour("raised", Fallback.Raised), JatifyKit.Colour("glassLine", Fallback.GlassLine), JatifyKit.FaceRadius, out _);
-            RectTransform faceRect = faceLine.rectTransform;
-            faceRect.anchorMin = Vector2.zero;
-            faceRect.anchorMax = Vector2.one;
-            faceRect.offsetMin = Vector2.zero;
-            faceRect.offsetMax = Vector2.zero;
-            faceRect.SetAsFirstSibling();
+            faceLine = ButtonSkin.Face(toggle, JatifyKit.Colour("glassLine", Fallback.GlassLine), out _);
             plate = backdrop;
             if (plate != null) plate.gameObject.SetActive(false);
         }
